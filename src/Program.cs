@@ -166,7 +166,7 @@ namespace ConsoleApplication1
       /// references.
       /// </summary>
       public override void OnCloseDocument(PdfWriter writer, Document document) {
-        Phrase p = new Phrase(writer.PageNumber.ToString());
+        Phrase p = new Phrase((writer.PageNumber - 1).ToString());
         p.Font.Size = 6;
         p.Font.SetFamily(iTextSharp.text.Font.FontFamily.TIMES_ROMAN.ToString());
 
@@ -986,13 +986,13 @@ namespace ConsoleApplication1
       Console.WriteLine("folder OK");
       PdfWriter writer;
       NevroReport.FileType reportType=NevroReport.FileType.NormalReport;
-      String indexFile = args[0] + "\\index.txt";
+      String indexFile = args[0] + Path.DirectorySeparatorChar + "index.txt";
       // index.txt selects a normal report. If it is missing, indexEvent.txt selects an event
       // report.
       if (!File.Exists(indexFile)) {
         reportType = NevroReport.FileType.EventReport;
 
-        indexFile = args[0] + "\\indexEvent.txt";
+        indexFile = args[0] + Path.DirectorySeparatorChar + "indexEvent.txt";
         if (!File.Exists(indexFile)) {
           Console.WriteLine("Folder does not contain base txt file! ");
           return 3;
@@ -1003,7 +1003,7 @@ namespace ConsoleApplication1
       try {
         // From here on all console and error output goes to log.txt in the input folder. AutoFlush
         // keeps the log complete if the program stops early.
-        StreamWriter StreamWriter1 = new StreamWriter(new FileStream(args[0] + "\\log.txt", FileMode.Create)) { AutoFlush = true };
+        StreamWriter StreamWriter1 = new StreamWriter(new FileStream(args[0] + Path.DirectorySeparatorChar + "log.txt", FileMode.Create)) { AutoFlush = true };
         Console.SetOut(StreamWriter1);
         Console.SetError(StreamWriter1);
       }
@@ -1084,10 +1084,10 @@ namespace ConsoleApplication1
       PdfPCell cellRow11Col5 = new PdfPCell();
       Console.WriteLine("first page header logos");
       String path = System.Reflection.Assembly.GetEntryAssembly().Location;
-      path = path.Substring(0,path.LastIndexOf("\\"));
+      path = path.Substring(0,path.LastIndexOf(Path.DirectorySeparatorChar));
       // The logos are loaded from the executable's folder. A missing file throws and ends the
       // program.
-      iTextSharp.text.Image logo = iTextSharp.text.Image.GetInstance(path+"\\compLogo.png");
+      iTextSharp.text.Image logo = iTextSharp.text.Image.GetInstance(path + Path.DirectorySeparatorChar + "compLogo.png");
       cellRow11Right.Border = Rectangle.NO_BORDER;
       Chunk cb_logo = new Chunk(logo, 0, 0);
       cellRow11Right.AddElement(cb_logo);
@@ -1104,8 +1104,8 @@ namespace ConsoleApplication1
       }
       insertEmptyCell(table11, false);
       path = System.Reflection.Assembly.GetEntryAssembly().Location;
-      path = path.Substring(0, path.LastIndexOf("\\"));
-      iTextSharp.text.Image prodlogo = iTextSharp.text.Image.GetInstance(path + "\\prodLogo.png");
+      path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
+      iTextSharp.text.Image prodlogo = iTextSharp.text.Image.GetInstance(path + Path.DirectorySeparatorChar + "prodLogo.png");
 
       cellRow11Col5.Border = Rectangle.NO_BORDER;
       cellRow11Col5.HorizontalAlignment = PdfPCell.ALIGN_RIGHT;
@@ -1239,7 +1239,7 @@ namespace ConsoleApplication1
         // The overview charts are added only when the table lists more than one file. They are
         // scaled to the header's 95 % of the page width.
         if (report.Table.numFiles() > 1) {
-          String readFile = args[0] + "\\overview.wmf";
+          String readFile = args[0] + Path.DirectorySeparatorChar + "overview.wmf";
           if (!File.Exists(readFile)) {
             Console.WriteLine("file does not exist: " + readFile);
           }
@@ -1255,7 +1255,7 @@ namespace ConsoleApplication1
 
           Console.WriteLine("overview done");
 
-          readFile = args[0] + "\\meanAndDev.wmf";
+          readFile = args[0] + Path.DirectorySeparatorChar + "meanAndDev.wmf";
           if (!File.Exists(readFile)) {
             Console.WriteLine("file does not exist: " + readFile);
           }
