@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace ConsoleApplication1.Tests
+{
+  /// <summary>
+  /// Each test starts the program as its users do: a separate process from its build output, with
+  /// the logos beside it, run from the repository root so the sample paths inside the indexes are
+  /// found.
+  /// </summary>
+  public class ReportTests : IDisposable
+  {
+    static readonly string Root = FindRoot();
+    readonly List<string> folders = new List<string>();
+
+    static string FindRoot() {
+      string dir = AppContext.BaseDirectory;
+      while (!Directory.Exists(Path.Combine(dir, "example"))) {
+        dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+      }
+      return dir;
+    }
+
+    public void Dispose() {
+      foreach (string folder in folders) {
+        Directory.Delete(folder, true);
+      }
+    }
+
+    static int Run(params string[] args) {
+      var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Root, RedirectStandardOutput = true };
+      start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ConsoleApplication1.dll"));
+      foreach (string arg in args) {
+        start.ArgumentList.Add(arg);
+      }
+      using Process process = Process.Start(start);
+      process.StandardOutput.ReadToEnd();
+      Assert.True(process.WaitForExit(120000), "the program did not finish");
+      return process.ExitCode;
+    }
+
+    string NewFolder() {
+      string folder = Directory.CreateTempSubdirectory("ecgreport").FullName;
+      folders.Add(folder);
+      return folder;
+    }
+
+    string CopyExample(string name) {
+      string folder = NewFolder();
+      foreach (string file in Directory.GetFiles(Path.Combine(Root, "example", name))) {
+        File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+      }
+      return folder;
+    }
+
+    /// <summary>A normal report's index with one file in its table and the given parts.</summary>
+    string WriteIndex(string version, string patient, string beatsTime, string annotationGraphs = "") {
+      string folder = NewFolder();
+      File.WriteAllText(Path.Combine(folder, "index.txt"),
+        "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
+        "<nevroreport version=\"1\" date=\"2026.12.01\" author=\"QW5h\" VisEcgVersion=\"" + version + "\">\n" +
+        "  <patient>\n    <name>Sm9l</name>\n" + patient + "  </patient>\n" +
+        "  <beats>\n    <time>" + beatsTime + "</time>\n  </beats>\n" +
+        "  <settings>\n    <ecgLineLength>7</ecgLineLength>\n    <ecgLineMvHeight>10</ecgLineMvHeight>\n" +
+        "    <ecgLineNumMv>4</ecgLineNumMv>\n    <ecgLineSecondLength>2.5</ecgLineSecondLength>\n  </settings>\n" +
+        "  <table>\n    <file>7 2026-11-30|wrist|00:10:00|0|98%|0|50|90|70|5</file>\n  </table>\n" +
+        "  <annotationGraphs>\n" + annotationGraphs + "  </annotationGraphs>\n" +
+        "</nevroreport>\n");
+      return folder;
+    }
+
+    static string Graph(string title, string gadgetVersion, string dataFile) {
+      return "    <graph>\n      <title>" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(title)) + "</title>\n" +
+        "      <frequency>250</frequency>\n      <errorValue>-9999</errorValue>\n" +
+        "      <gadgetVersion>" + gadgetVersion + "</gadgetVersion>\n      <MobEcgVersion>2</MobEcgVersion>\n" +
+        "      <data>" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(dataFile)) + "</data>\n    </graph>\n";
+    }
+
+    /// <summary>The words of each page, joined by single spaces.</summary>
+    static string[] ReadPages(string pdf) {
+      using PdfDocument document = PdfDocument.Open(pdf);
+      return document.GetPages().Select(page => string.Join(" ", page.GetWords().Select(word => word.Text))).ToArray();
+    }
+
+    [Fact]
+    public void NormalReportHoldsTablesGraphsAndStrips() {
+      string folder = CopyExample("normal");
+      string pdf = Path.Combine(folder, "report.pdf");
+
+      Assert.Equal(0, Run(folder, pdf));
+
+      string[] pages = ReadPages(pdf);
+      string text = string.Join("\n", pages);
+      foreach (string expected in new[] { "Patient Janez Kranjc", "Age [years] 54", "Weight [kg] 82.5", "Born 1972-03-14",
+                                          "Gender male", "Beat time: 00:58:41", "Beats: 4321 detected", "Average: 74 BPM",
+                                          "STD: 6.2", "Max avg: 96 BPM", "Min avg: 55 BPM", "Folder: Holter 2026-11-30",
+                                          "Activities: 3 (shown 2)", "Discomfort: 1 (shown 1)", "2 (shown 2)",
+                                          "Report by: Dr. Ana Novak", "Patient reports palpitations",
+                                          "1 2026-11-30 chest 00:30:00 00:00:12 99.1% 2 58 94 73 5.9",
+                                          "2 2026-11-30 chest 00:30:00 00:00:03 99.6% 1 55 96 75 6.4",
+                                          "Heart rate [BPM]", "Deviation of beat time [ms]",
+                                          "walking [MobEcg:3.2, Gadget: 1.4] [250Hz]", "dizziness [MobEcg:3.2, proto] [250Hz]" }) {
+        Assert.Contains(expected, text);
+      }
+      Assert.All(pages, page => Assert.Contains("ECG automatic report", page));
+      Assert.Contains(pages.Length + " / " + pages.Length, pages.Last());
+    }
+
+    [Fact]
+    public void EventReportPutsTablesAndStripOnTheFirstPage() {
+      string folder = CopyExample("event");
+      string pdf = Path.Combine(folder, "report.pdf");
+
+      Assert.Equal(0, Run(folder, pdf));
+
+      string[] pages = ReadPages(pdf);
+      Assert.Equal(2, pages[0].Split("Palpitations").Length - 1);
+      foreach (string expected in new[] { "Annotation:", "Time: 2026-11-30 08:41:07", "Timestamp: 2467s",
+                                          "measurement_0002.ecg", "File start: 2026-11-30 08:30:00", "Position left chest",
+                                          "Report by: Dr. Ana Novak", "Event marked by the patient.",
+                                          "Palpitations [MobEcg:3.2, Gadget: 1.4] [250Hz]", "1 / 1" }) {
+        Assert.Contains(expected, pages[0]);
+      }
+      Assert.Single(pages);
+    }
+
+    [Fact]
+    public void MalformedIndexIsRepairedAndStillReported() {
+      string folder = WriteIndex("3.1", "", "a < b & c");
+      string pdf = Path.Combine(folder, "report.pdf");
+
+      Assert.Equal(0, Run(folder, pdf));
+
+      Assert.Contains("Patient Joe", ReadPages(pdf)[0]);
+      string log = File.ReadAllText(Path.Combine(folder, "log.txt"));
+      Assert.Contains("Fixing: ", log);
+      Assert.Contains("<time>a   b &amp; c</time>", log);
+    }
+
+    [Fact]
+    public void BadInputGivesItsExitCode() {
+      string empty = NewFolder();
+      string notAFolder = Path.Combine(empty, "file.txt");
+      File.WriteAllText(notAFolder, "");
+
+      Assert.Equal(1, Run());
+      Assert.Equal(1, Run(empty));
+      Assert.Equal(2, Run(notAFolder, Path.Combine(empty, "out.pdf")));
+      Assert.Equal(3, Run(empty, Path.Combine(empty, "out.pdf")));
+      Assert.Equal(5, Run(CopyExample("event"), Path.Combine(empty, "missing", "out.pdf")));
+    }
+
+    [Fact]
+    public void ParseIsLoggedInTheInputFolder() {
+      string folder = CopyExample("event");
+
+      Assert.Equal(0, Run(folder, Path.Combine(folder, "report.pdf")));
+
+      string log = File.ReadAllText(Path.Combine(folder, "log.txt"));
+      Assert.Contains("\nnevroreport\n", log);
+      Assert.Contains("\n event\n", log);
+      Assert.Contains("\n  name\n   #text\n", log);
+      Assert.Contains("left chest", log);
+      Assert.Contains("--------------- START PARSED XML --------", log);
+      Assert.Contains("<measurementTime>2467</measurementTime>", log);
+    }
+
+    [Fact]
+    public void ReportRulesHold() {
+      // One file in the table: no charts, so no WMF is read. Age and weight that are not numbers
+      // show blank. The version is cut at its first '-'. Only a gadget version that starts with a
+      // digit gets "Gadget: ", and a recording with no samples is skipped.
+      string empty = NewFolder();
+      File.WriteAllBytes(Path.Combine(empty, "empty.bin"), new byte[0]);
+      string folder = WriteIndex("3.1-rc2", "    <age>dW5rbm93bg==</age>\n    <weight>Pz8=</weight>\n", "01:00:00",
+        Graph("Silent", "1.0", Path.Combine(empty, "empty.bin")) +
+        Graph("Burst", "beta", "example/event/ecg.bin") +
+        Graph("Calm", "7.1", "example/event/ecg.bin"));
+      string pdf = Path.Combine(folder, "report.pdf");
+
+      Assert.Equal(0, Run(folder, pdf));
+
+      string text = string.Join("\n", ReadPages(pdf));
+      Assert.Contains("VisEcg: 3.1 ", text);
+      Assert.DoesNotContain("rc2", text);
+      Assert.Contains("Age [years] Beats:", text);
+      Assert.Contains("Weight [kg] STD:", text);
+      Assert.Contains("7 2026-11-30 wrist", text);
+      Assert.Contains("Burst [MobEcg:2, beta] [250Hz]", text);
+      Assert.Contains("Calm [MobEcg:2, Gadget: 7.1] [250Hz]", text);
+      Assert.DoesNotContain("Silent", text);
+
+      folder = WriteIndex("3.1 build 7", "", "01:00:00");
+      pdf = Path.Combine(folder, "report.pdf");
+      Assert.Equal(0, Run(folder, pdf));
+      Assert.Contains("VisEcg: 3.1 build 7", ReadPages(pdf)[0]);
+    }
+  }
+}
