@@ -74,27 +74,25 @@ namespace ConsoleApplication1.Tests
       return folder;
     }
 
-    static string Graph(string title, string gadgetVersion, string dataFile) {
+    static string Graph(string title, string dataFile) {
       return "    <graph>\n      <title>" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(title)) + "</title>\n" +
         "      <frequency>250</frequency>\n      <errorValue>-9999</errorValue>\n" +
-        "      <gadgetVersion>" + gadgetVersion + "</gadgetVersion>\n      <MobEcgVersion>2</MobEcgVersion>\n" +
+        "      <gadgetVersion>1.0</gadgetVersion>\n      <MobEcgVersion>2</MobEcgVersion>\n" +
         "      <data>" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(dataFile)) + "</data>\n    </graph>\n";
     }
 
-    /// <summary>The words of each page, joined by single spaces.</summary>
-    static string[] ReadPages(string pdf) {
+    /// <summary>Writes report.pdf for the folder, expecting exit 0, and gives the words of each page
+    /// joined by single spaces.</summary>
+    static string[] Report(string folder) {
+      string pdf = Path.Combine(folder, "report.pdf");
+      Assert.Equal(0, Run(folder, pdf));
       using PdfDocument document = PdfDocument.Open(pdf);
       return document.GetPages().Select(page => string.Join(" ", page.GetWords().Select(word => word.Text))).ToArray();
     }
 
     [Fact]
     public void NormalReportHoldsTablesGraphsAndStrips() {
-      string folder = CopyExample("normal");
-      string pdf = Path.Combine(folder, "report.pdf");
-
-      Assert.Equal(0, Run(folder, pdf));
-
-      string[] pages = ReadPages(pdf);
+      string[] pages = Report(CopyExample("normal"));
       string text = string.Join("\n", pages);
       foreach (string expected in new[] { "Patient Janez Kranjc", "Age [years] 54", "Weight [kg] 82.5", "Born 1972-03-14",
                                           "Gender male", "Beat time: 00:58:41", "Beats: 4321 detected", "Average: 74 BPM",
@@ -113,12 +111,7 @@ namespace ConsoleApplication1.Tests
 
     [Fact]
     public void EventReportPutsTablesAndStripOnTheFirstPage() {
-      string folder = CopyExample("event");
-      string pdf = Path.Combine(folder, "report.pdf");
-
-      Assert.Equal(0, Run(folder, pdf));
-
-      string[] pages = ReadPages(pdf);
+      string[] pages = Report(CopyExample("event"));
       Assert.Equal(2, pages[0].Split("Palpitations").Length - 1);
       foreach (string expected in new[] { "Annotation:", "Time: 2026-11-30 08:41:07", "Timestamp: 2467s",
                                           "measurement_0002.ecg", "File start: 2026-11-30 08:30:00", "Position left chest",
@@ -132,11 +125,8 @@ namespace ConsoleApplication1.Tests
     [Fact]
     public void MalformedIndexIsRepairedAndStillReported() {
       string folder = WriteIndex("3.1", "", "a < b & c");
-      string pdf = Path.Combine(folder, "report.pdf");
 
-      Assert.Equal(0, Run(folder, pdf));
-
-      Assert.Contains("Patient Joe", ReadPages(pdf)[0]);
+      Assert.Contains("Patient Joe", Report(folder)[0]);
       string log = File.ReadAllText(Path.Combine(folder, "log.txt"));
       Assert.Contains("Fixing: ", log);
       Assert.Contains("<time>a   b &amp; c</time>", log);
@@ -173,32 +163,23 @@ namespace ConsoleApplication1.Tests
     [Fact]
     public void ReportRulesHold() {
       // One file in the table: no charts, so no WMF is read. Age and weight that are not numbers
-      // show blank. The version is cut at its first '-'. Only a gadget version that starts with a
-      // digit gets "Gadget: ", and a recording with no samples is skipped.
+      // show blank. The version is cut at its first '-', and a recording with no samples is
+      // skipped. The "Gadget: " rule is read in the normal report's strip titles.
       string empty = NewFolder();
       File.WriteAllBytes(Path.Combine(empty, "empty.bin"), new byte[0]);
       string folder = WriteIndex("3.1-rc2", "    <age>dW5rbm93bg==</age>\n    <weight>Pz8=</weight>\n", "01:00:00",
-        Graph("Silent", "1.0", Path.Combine(empty, "empty.bin")) +
-        Graph("Burst", "beta", "example/event/ecg.bin") +
-        Graph("Calm", "7.1", "example/event/ecg.bin"));
-      string pdf = Path.Combine(folder, "report.pdf");
+        Graph("Silent", Path.Combine(empty, "empty.bin")) + Graph("Burst", "example/event/ecg.bin"));
 
-      Assert.Equal(0, Run(folder, pdf));
-
-      string text = string.Join("\n", ReadPages(pdf));
+      string text = string.Join("\n", Report(folder));
       Assert.Contains("VisEcg: 3.1 ", text);
       Assert.DoesNotContain("rc2", text);
       Assert.Contains("Age [years] Beats:", text);
       Assert.Contains("Weight [kg] STD:", text);
       Assert.Contains("7 2026-11-30 wrist", text);
-      Assert.Contains("Burst [MobEcg:2, beta] [250Hz]", text);
-      Assert.Contains("Calm [MobEcg:2, Gadget: 7.1] [250Hz]", text);
+      Assert.Contains("Burst [MobEcg:2, Gadget: 1.0] [250Hz]", text);
       Assert.DoesNotContain("Silent", text);
 
-      folder = WriteIndex("3.1 build 7", "", "01:00:00");
-      pdf = Path.Combine(folder, "report.pdf");
-      Assert.Equal(0, Run(folder, pdf));
-      Assert.Contains("VisEcg: 3.1 build 7", ReadPages(pdf)[0]);
+      Assert.Contains("VisEcg: 3.1 build 7", Report(WriteIndex("3.1 build 7", "", "01:00:00"))[0]);
     }
   }
 }
