@@ -26,7 +26,7 @@ namespace ConsoleApplication1
     /// </summary>
     static void insertRightAligned(String text, PdfPTable table, BaseColor color, Boolean Border = true, float height = 15) {
       var cell = new PdfPCell();
-      cell.AddElement(new Paragraph(text, times));
+      cell.AddElement(new Paragraph(text, times) { Alignment = Element.ALIGN_RIGHT });
       cell.HorizontalAlignment = PdfPCell.ALIGN_RIGHT;
       cell.VerticalAlignment = PdfPCell.ALIGN_MIDDLE;
       cell.FixedHeight = height;
@@ -274,7 +274,7 @@ namespace ConsoleApplication1
             }
             canvas.Stroke();
             if (i < y.Length - 1)
-              canvas.MoveTo(PosX(refPulse + i / frequency), PosY(y[i + 1]));
+              canvas.MoveTo(PosX(refPulse + i / frequency), PosY(y[i]));
           } else {
             canvas.LineTo(PosX(refPulse + i / frequency), PosY(y[i]));
           }
@@ -920,11 +920,15 @@ namespace ConsoleApplication1
 
     /// <summary>
     /// XmlException positions are 1-based, hence the decrements. The text is rejoined with "\n"
-    /// after every line.
+    /// after every line. An empty string means there is nothing on the line to replace.
     /// </summary>
     private static string ReplaceSpecialChars(string content, long linenumber, long lineposition) {
       linenumber--;
       lineposition--;
+      // A position at the start of a line, or none at all, leaves no character before it.
+      if (linenumber < 0 || lineposition < 1) {
+        return "";
+      }
       // special chars in <>
       string[] lines = content.Split(new Char[] { '\n' });
       string line = lines[linenumber];
@@ -932,17 +936,27 @@ namespace ConsoleApplication1
         return "";
       }
 
+      // The position is just past a raw '&' or '<' ("a < b"), or at the '&' or '<' that ends a
+      // tag a raw '<' left open ("a <b c</t>"), whose raw '<' is then the last one before it.
+      int position = (int)lineposition - 1;
+      if (line[position] != '&' && line[position] != '<' && lineposition < line.Length && (line[(int)lineposition] == '&' || line[(int)lineposition] == '<')) {
+        position = line.LastIndexOfAny(new char[] { '&', '<' }, position);
+        if (position < 0) {
+          return "";
+        }
+      }
+
       // replace
       string temp = " ";
-      if (lineposition < line.Length && line[(int)lineposition] == '&') {
+      if (line[position] == '&') {
         temp = "&amp;";
       } else {
-        if (lineposition < line.Length && line[(int)lineposition] == '<') {
+        if (line[position] == '<') {
           temp = "&lt;";
         } 
       }
 
-      lines[linenumber] = line.Substring(0, (int)(lineposition - 1)) + temp + line.Substring((int)lineposition);
+      lines[linenumber] = line.Substring(0, position) + temp + line.Substring(position + 1);
       string final = "";
       for (int i = 0; i < lines.Length; i++) {
         final += lines[i] + "\n";
@@ -1020,7 +1034,8 @@ namespace ConsoleApplication1
       Boolean xmlOK = false;
 
       // Sanitising and loading repeat, with each XmlException patching the reported position,
-      // until the document loads. Any other exception ends the program with code 4.
+      // until the document loads. A position with nothing to patch, or any other exception, ends
+      // the program with code 4.
       while (!xmlOK) {
         try {
           Console.WriteLine("Removing invalid chars from xml");
@@ -1032,6 +1047,10 @@ namespace ConsoleApplication1
           Console.WriteLine("Fixing: " + e.Message);
           result = ReplaceSpecialChars(lastInput, e.LineNumber, e.LinePosition);
           xmlOK = false;
+          if (result.Length < 1) {
+            Console.WriteLine("Problem odpiranja datoteke (index.txt)! (XML)\n" + e.Message);
+            return 4;
+          }
         }
         catch (Exception e) {
           Console.WriteLine("Problem odpiranja datoteke (index.txt)! (UTF)\n" + e.Message);
@@ -1236,37 +1255,39 @@ namespace ConsoleApplication1
       float height1 = 0;
       if (report.reportType == NevroReport.FileType.NormalReport) {
         Console.WriteLine("overview images");
-        // The overview charts are added only when the table lists more than one file. They are
-        // scaled to the header's 95 % of the page width.
+        // The overview charts are added only when the table lists more than one file, and each
+        // only when its file exists. They are scaled to the header's 95 % of the page width.
         if (report.Table.numFiles() > 1) {
           String readFile = args[0] + Path.DirectorySeparatorChar + "overview.wmf";
           if (!File.Exists(readFile)) {
             Console.WriteLine("file does not exist: " + readFile);
-          }
-          ImgWMF wmf1 = new ImgWMF(File.ReadAllBytes(readFile));
-          wmf1.ScaleAbsoluteHeight(120);
-          wmf1.ScaleAbsoluteWidth(tableHeader.WidthPercentage / 100 * outputFile.PageSize.Width);
+          } else {
+            ImgWMF wmf1 = new ImgWMF(File.ReadAllBytes(readFile));
+            wmf1.ScaleAbsoluteHeight(120);
+            wmf1.ScaleAbsoluteWidth(tableHeader.WidthPercentage / 100 * outputFile.PageSize.Width);
 
-          PdfPCell tempCell = new PdfPCell(wmf1);
-          tempCell.Colspan = 3;
-          tempCell.Border = Rectangle.NO_BORDER;
-          tempCell.BorderWidthRight = 0.5f;
-          tableHeader.AddCell(tempCell);
+            PdfPCell tempCell = new PdfPCell(wmf1);
+            tempCell.Colspan = 3;
+            tempCell.Border = Rectangle.NO_BORDER;
+            tempCell.BorderWidthRight = 0.5f;
+            tableHeader.AddCell(tempCell);
+          }
 
           Console.WriteLine("overview done");
 
           readFile = args[0] + Path.DirectorySeparatorChar + "meanAndDev.wmf";
           if (!File.Exists(readFile)) {
             Console.WriteLine("file does not exist: " + readFile);
+          } else {
+            ImgWMF wmf2 = new ImgWMF(File.ReadAllBytes(readFile));
+            wmf2.ScaleAbsoluteHeight(160);
+            wmf2.ScaleAbsoluteWidth(tableHeader.WidthPercentage / 100 * outputFile.PageSize.Width);
+            PdfPCell tempCell = new PdfPCell(wmf2);
+            tempCell.Colspan = 3;
+            tempCell.Border = Rectangle.NO_BORDER;
+            tempCell.BorderWidthRight = 0.5f;
+            tableHeader.AddCell(tempCell);
           }
-          ImgWMF wmf2 = new ImgWMF(File.ReadAllBytes(readFile));
-          wmf2.ScaleAbsoluteHeight(160);
-          wmf2.ScaleAbsoluteWidth(tableHeader.WidthPercentage / 100 * outputFile.PageSize.Width);
-          tempCell = new PdfPCell(wmf2);
-          tempCell.Colspan = 3;
-          tempCell.Border = Rectangle.NO_BORDER;
-          tempCell.BorderWidthRight = 0.5f;
-          tableHeader.AddCell(tempCell);
 
           Console.WriteLine("mean and dev done");
 

@@ -124,12 +124,15 @@ namespace ConsoleApplication1.Tests
 
     [Fact]
     public void MalformedIndexIsRepairedAndStillReported() {
-      string folder = WriteIndex("3.1", "", "a < b & c");
+      // The first '<' is followed by a space, the second opens a tag that "</time>" ends.
+      string folder = WriteIndex("3.1", "", "a < b & c <d e");
 
-      Assert.Contains("Patient Joe", Report(folder)[0]);
+      string page = Report(folder)[0];
+      Assert.Contains("Patient Joe", page);
+      Assert.Contains("Beat time: a < b & c <d e", page);
       string log = File.ReadAllText(Path.Combine(folder, "log.txt"));
       Assert.Contains("Fixing: ", log);
-      Assert.Contains("<time>a   b &amp; c</time>", log);
+      Assert.Contains("<time>a &lt; b &amp; c &lt;d e</time>", log);
     }
 
     [Fact]
@@ -143,6 +146,15 @@ namespace ConsoleApplication1.Tests
       Assert.Equal(2, Run(notAFolder, Path.Combine(empty, "out.pdf")));
       Assert.Equal(3, Run(empty, Path.Combine(empty, "out.pdf")));
       Assert.Equal(5, Run(CopyExample("event"), Path.Combine(empty, "missing", "out.pdf")));
+
+      // An index cut short ends on an empty line, and a tag left open up to the next line leaves
+      // nothing to replace on that line: neither can be repaired.
+      string cut = CopyExample("normal");
+      string index = Path.Combine(cut, "index.txt");
+      File.WriteAllText(index, File.ReadAllText(index).Replace("</nevroreport>", ""));
+      Assert.Equal(4, Run(cut, Path.Combine(cut, "out.pdf")));
+      string open = WriteIndex("3.1", "", "a <b c\n");
+      Assert.Equal(4, Run(open, Path.Combine(open, "out.pdf")));
     }
 
     [Fact]
@@ -180,6 +192,11 @@ namespace ConsoleApplication1.Tests
       Assert.DoesNotContain("Silent", text);
 
       Assert.Contains("VisEcg: 3.1 build 7", Report(WriteIndex("3.1 build 7", "", "01:00:00"))[0]);
+
+      // With several files, a missing chart is left out and the rest is still written.
+      string noChart = CopyExample("normal");
+      File.Delete(Path.Combine(noChart, "overview.wmf"));
+      Assert.Contains("1 2026-11-30 chest", string.Join("\n", Report(noChart)));
     }
   }
 }
