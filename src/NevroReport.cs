@@ -12,7 +12,7 @@ namespace NevroReport
     public double Version;
     public String Date = "";
     public String Author = "";
-    public String VisEcgVersion1 = "";
+    public String VisEcgVersion = "";
     public String EcgPosition = "";
     public String userComment = "";
     public User User = new User();
@@ -62,7 +62,7 @@ namespace NevroReport
 
   public class Annotations
   {
-    public Annotation activites = new Annotation();
+    public Annotation activities = new Annotation();
     public Annotation health = new Annotation();
     public Annotation user = new Annotation();
   }

@@ -72,7 +72,7 @@ namespace ConsoleApplication1
     /// <summary>
     /// No height is set, so the cell grows to fit multi-line text.
     /// </summary>
-    static void insertParagpraph(String text, PdfPTable table, BaseColor color, Boolean Border = true) {
+    static void insertParagraph(String text, PdfPTable table, BaseColor color, Boolean Border = true) {
       var cell = new PdfPCell();
       cell.AddElement(new Paragraph(text, times));
       cell.HorizontalAlignment = PdfPCell.ALIGN_LEFT;
@@ -543,7 +543,7 @@ namespace ConsoleApplication1
             report.Author = Encoding.UTF8.GetString(Convert.FromBase64String(node.Attributes.GetNamedItem("author").Value));
             Console.WriteLine(report.Author);
 
-            report.VisEcgVersion1 = node.Attributes.GetNamedItem("VisEcgVersion").Value;
+            report.VisEcgVersion = node.Attributes.GetNamedItem("VisEcgVersion").Value;
 
           }
           catch (Exception ex) {
@@ -668,9 +668,9 @@ namespace ConsoleApplication1
           foreach (XmlNode n in node.ChildNodes) {
             switch (n.Name) {
               case "activities":
-                report.Annotations.activites.text = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText));
-                report.Annotations.activites.number = Convert.ToInt32(n.Attributes.GetNamedItem("num").Value);
-                report.Annotations.activites.shown = Convert.ToInt32(n.Attributes.GetNamedItem("shown").Value);
+                report.Annotations.activities.text = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText));
+                report.Annotations.activities.number = Convert.ToInt32(n.Attributes.GetNamedItem("num").Value);
+                report.Annotations.activities.shown = Convert.ToInt32(n.Attributes.GetNamedItem("shown").Value);
                 break;
               case "health":
                 report.Annotations.health.text = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText));
@@ -1017,9 +1017,9 @@ namespace ConsoleApplication1
       try {
         // From here on all console and error output goes to log.txt in the input folder. AutoFlush
         // keeps the log complete if the program stops early.
-        StreamWriter StreamWriter1 = new StreamWriter(new FileStream(args[0] + Path.DirectorySeparatorChar + "log.txt", FileMode.Create)) { AutoFlush = true };
-        Console.SetOut(StreamWriter1);
-        Console.SetError(StreamWriter1);
+        StreamWriter logWriter = new StreamWriter(new FileStream(args[0] + Path.DirectorySeparatorChar + "log.txt", FileMode.Create)) { AutoFlush = true };
+        Console.SetOut(logWriter);
+        Console.SetError(logWriter);
       }
       catch (Exception e) {
         Console.WriteLine(e.Message);
@@ -1117,9 +1117,9 @@ namespace ConsoleApplication1
       try {
         // Only the version text before the first '-' is shown. Without a '-' IndexOf returns -1,
         // Substring throws, and the full text is used instead.
-        insertLeftAligned("VisEcg: " + report.VisEcgVersion1.Substring(0, report.VisEcgVersion1.IndexOf('-', 0)), table11, WhiteColor, false);
+        insertLeftAligned("VisEcg: " + report.VisEcgVersion.Substring(0, report.VisEcgVersion.IndexOf('-', 0)), table11, WhiteColor, false);
       }catch(Exception){
-        insertLeftAligned("VisEcg: " + report.VisEcgVersion1, table11, WhiteColor, false);
+        insertLeftAligned("VisEcg: " + report.VisEcgVersion, table11, WhiteColor, false);
       }
       insertEmptyCell(table11, false);
       path = System.Reflection.Assembly.GetEntryAssembly().Location;
@@ -1212,13 +1212,13 @@ namespace ConsoleApplication1
         insertEmptyCell(table21, false);
         insertEmptyCell(table21, false);
         insertRightAligned("Activities:", table21, LightBlueColor1);
-        insertLeftAligned(report.Annotations.activites.number + " (shown " + report.Annotations.activites.shown + ")", table21, LightBlueColor1);
+        insertLeftAligned(report.Annotations.activities.number + " (shown " + report.Annotations.activities.shown + ")", table21, LightBlueColor1);
         insertRightAligned("Discomfort:", table21, LightBlueColor1);
         insertLeftAligned(report.Annotations.health.number + " (shown " + report.Annotations.health.shown + ")", table21, LightBlueColor1);
         insertRightAligned("User comments:", table21, LightBlueColor1);
         // Literal backslash-n sequences in the stored text become real line breaks.
         string utext = report.Annotations.user.text.Replace("\\n", "\n");
-        insertParagpraph(report.Annotations.user.number + " (shown " + report.Annotations.user.shown + ")\n" + utext, table21, LightBlueColor1);
+        insertParagraph(report.Annotations.user.number + " (shown " + report.Annotations.user.shown + ")\n" + utext, table21, LightBlueColor1);
       } else {
         insertRightAligned("Position", table22, LightBlueColor2);
         insertLeftAligned(report.EcgPosition, table22, LightBlueColor2);
@@ -1241,10 +1241,10 @@ namespace ConsoleApplication1
 
       tableHeader.AddCell(table21);
       
-      Int32 k = 2;
+      Int32 spacerRows = 2;
 
       // Each pass adds three cells, one full spacer row of the three-column header.
-      for (int i = 0; i < k; i++) {
+      for (int i = 0; i < spacerRows; i++) {
         insertEmptyCell(tableHeader, false);
         insertEmptyCell(tableHeader, false);
         insertEmptyCell(tableHeader, false);
@@ -1252,7 +1252,7 @@ namespace ConsoleApplication1
 
       Console.WriteLine("Finished first table values");
 
-      float height1 = 0;
+      float tablesHeight = 0;
       if (report.reportType == NevroReport.FileType.NormalReport) {
         Console.WriteLine("overview images");
         // The overview charts are added only when the table lists more than one file, and each
@@ -1299,7 +1299,7 @@ namespace ConsoleApplication1
             comments.WidthPercentage = 95;
             insertEmptyCell(comments, false);
             insertRightAligned("Additional comments:", comments, LightBlueColor1);
-            insertParagpraph(report.userComment, comments, LightBlueColor2);
+            insertParagraph(report.userComment, comments, LightBlueColor2);
             insertEmptyCell(comments, false);
             outputFile.Add(comments);
             Console.WriteLine("Written user comments");
@@ -1316,14 +1316,14 @@ namespace ConsoleApplication1
             comments.WidthPercentage = 95;
             insertEmptyCell(comments, false);
             insertRightAligned("Additional comments:", comments, LightBlueColor1);
-            insertParagpraph(report.userComment, comments, LightBlueColor2);
+            insertParagraph(report.userComment, comments, LightBlueColor2);
             insertEmptyCell(comments, false);
             outputFile.Add(comments);
             Console.WriteLine("Written user comments");
           }
         }
 
-        for (int i = 0; i < k; i++) {
+        for (int i = 0; i < spacerRows; i++) {
           insertEmptyCell(tableHeader, false);
           insertEmptyCell(tableHeader, false);
           insertEmptyCell(tableHeader, false);
@@ -1347,9 +1347,9 @@ namespace ConsoleApplication1
         tableHeader.WidthPercentage = 95;
 
         for (int i = 0; i < firstLine.Length; i++) {
-          PdfPCell z = new PdfPCell(new Phrase(firstLine[i], times));
-          z.BackgroundColor = LightBlueColor1;
-          tableHeader.AddCell(z);
+          PdfPCell headingCell = new PdfPCell(new Phrase(firstLine[i], times));
+          headingCell.BackgroundColor = LightBlueColor1;
+          tableHeader.AddCell(headingCell);
         }
 
         foreach (string line in report.Table.getFiles()) {
@@ -1370,17 +1370,17 @@ namespace ConsoleApplication1
 
         // This adds up the table heights so the ECG grid and strips can start below them on the
         // same page.
-        height1 += tableHeader.TotalHeight;
+        tablesHeight += tableHeader.TotalHeight;
 
         Console.WriteLine("Writing user comments");
         PdfPTable comments = new PdfPTable(new float[] { 1f });
         comments.WidthPercentage = 95;
         insertRightAligned("Additional comments:", comments, LightBlueColor1);
-        insertParagpraph(report.userComment, comments, LightBlueColor2);
+        insertParagraph(report.userComment, comments, LightBlueColor2);
         insertEmptyCell(comments, false);
         outputFile.Add(comments);
 
-        height1 += comments.TotalHeight;
+        tablesHeight += comments.TotalHeight;
         Console.WriteLine("Written user comments");
       }
       
@@ -1393,12 +1393,12 @@ namespace ConsoleApplication1
         outputFile.NewPage();
       // These are in points. OffsetX is the left margin, MaxX is the margin from the right edge,
       // OffsetY is the distance from the page top to the current graph, and MaxY is each graph's
-      // height.
-      double graphCanvasOffsetX, graphCanvasOffsetY, graphCanvasMaxX, graphCanvasMaxY,height;
+      // height. rightMargin sets the right margin of the divider, the grid and the strips.
+      double graphCanvasOffsetX, graphCanvasOffsetY, graphCanvasMaxX, graphCanvasMaxY,rightMargin;
       
       graphCanvasOffsetX = 20;
       graphCanvasOffsetY = 41;
-      height = 10;
+      rightMargin = 10;
       graphCanvasMaxX = 10;
       graphCanvasMaxY = 98;
 
@@ -1471,7 +1471,7 @@ namespace ConsoleApplication1
             // The divider sits 15 pt above the new offset and runs from x = 10 to 30 pt short of
             // the right edge. The dash pattern is reset afterwards so later strokes are solid.
             writer.DirectContent.MoveTo(graphCanvasOffsetX / 2, outputFile.PageSize.Height - graphCanvasOffsetY + 15);
-            writer.DirectContent.LineTo(outputFile.PageSize.Width - 3 * height, outputFile.PageSize.Height - graphCanvasOffsetY + 15);
+            writer.DirectContent.LineTo(outputFile.PageSize.Width - 3 * rightMargin, outputFile.PageSize.Height - graphCanvasOffsetY + 15);
             writer.DirectContent.Stroke();
             writer.DirectContent.SetLineDash(0);
             graphCanvasOffsetY += 4;
@@ -1491,7 +1491,7 @@ namespace ConsoleApplication1
 
       graphCanvasOffsetX = 10;
       graphCanvasOffsetY = 10;
-      height = 10;
+      rightMargin = 10;
       graphCanvasMaxX = 10;
 
       Console.WriteLine("Firt page finished, starting annotations");
@@ -1505,13 +1505,13 @@ namespace ConsoleApplication1
       graphCanvasMaxY = iTextSharp.text.Utilities.MillimetersToPoints((float)(ecgLineMvHeight * ecgLineNumMv));
       // These are the printable width and height in millimetres. On A4, 595 - 20 pt is about 202.8
       // mm and 842 - 20 pt is about 290 mm.
-      double mmOnPageWidth = iTextSharp.text.Utilities.PointsToMillimeters((float)(outputFile.PageSize.Width - height - graphCanvasOffsetX));
+      double mmOnPageWidth = iTextSharp.text.Utilities.PointsToMillimeters((float)(outputFile.PageSize.Width - rightMargin - graphCanvasOffsetX));
       double mmOnPageHeight = iTextSharp.text.Utilities.PointsToMillimeters((float)(outputFile.PageSize.Height - 2 * graphCanvasOffsetY));
 
       // The grid board maps 0..mmOnPageWidth across the page width, so one data unit is about one
       // millimetre. y = 0 sits 10 pt above the bottom. It draws on DirectContentUnder, so the grid
       // stays beneath traces drawn later on DirectContent.
-      DrawingBoard DB1 = new DrawingBoard(outputFile, writer.DirectContentUnder, graphCanvasOffsetX, graphCanvasOffsetY, outputFile.PageSize.Width - height, outputFile.PageSize.Height - graphCanvasMaxX, 0, mmOnPageWidth, 0, mmOnPageHeight, mmOnPageWidth);
+      DrawingBoard DB1 = new DrawingBoard(outputFile, writer.DirectContentUnder, graphCanvasOffsetX, graphCanvasOffsetY, outputFile.PageSize.Width - rightMargin, outputFile.PageSize.Height - graphCanvasMaxX, 0, mmOnPageWidth, 0, mmOnPageHeight, mmOnPageWidth);
       // The first strip starts 10 pt plus 5 mm (about 24.2 pt) below the page top, under the top
       // tick band. This value also marks "at the top of a fresh page" for the check in the loop
       // below.
@@ -1525,11 +1525,11 @@ namespace ConsoleApplication1
         DB1.NewMeasurementPage(mmOnPageHeight, mmOnPageWidth, ecgLineMvHeight, ecgLineSecondLength, onePulse, report);
       } else if (report.AGraphs.Count > 0 && report.reportType == NevroReport.FileType.EventReport) {
         // In an event report the grid shares the page with the tables above it, so its height is
-        // cut to the share left below them. For example, page 842 and height1 300 give 100 * 492 /
-        // 842, about 58.4 %.
-        DB1.NewMeasurementPage(mmOnPageHeight, mmOnPageWidth, ecgLineMvHeight, ecgLineSecondLength, onePulse, report, (100*(outputFile.PageSize.Height-(height1+50))/outputFile.PageSize.Height), newPage: false);
+        // cut to the share left below them. For example, page 842 and tablesHeight 300 give
+        // 100 * 492 / 842, about 58.4 %.
+        DB1.NewMeasurementPage(mmOnPageHeight, mmOnPageWidth, ecgLineMvHeight, ecgLineSecondLength, onePulse, report, (100*(outputFile.PageSize.Height-(tablesHeight+50))/outputFile.PageSize.Height), newPage: false);
         // This moves the first strip below the tables already written on this page.
-        graphCanvasOffsetY += height1 - 20;
+        graphCanvasOffsetY += tablesHeight - 20;
       }
 
       foreach (NevroReport.AnnotationGraph graph in report.AGraphs) {
@@ -1603,9 +1603,9 @@ namespace ConsoleApplication1
               // -NumMv/2 to +NumMv/2 around a zero baseline. For example, 565 pt is about 199.3
               // mm, and with secondLength 2.5 maxTime is 0.1 * 199.3 / 2.5, or about 7.97 s.
               graphCanvasOffsetX = 15;
-              height = 15;
-              double maxTime = ((0.1) * iTextSharp.text.Utilities.PointsToMillimeters((float)(outputFile.PageSize.Width - height - graphCanvasOffsetX))) / ecgLineSecondLength;
-              DrawingBoard DB2 = new DrawingBoard(outputFile, writer.DirectContent, graphCanvasOffsetX, graphCanvasOffsetY, outputFile.PageSize.Width - height, graphCanvasOffsetY + graphCanvasMaxY, 0, maxTime, (-ecgLineNumMv) / 2, (ecgLineNumMv) / 2, maxTime);
+              rightMargin = 15;
+              double maxTime = ((0.1) * iTextSharp.text.Utilities.PointsToMillimeters((float)(outputFile.PageSize.Width - rightMargin - graphCanvasOffsetX))) / ecgLineSecondLength;
+              DrawingBoard DB2 = new DrawingBoard(outputFile, writer.DirectContent, graphCanvasOffsetX, graphCanvasOffsetY, outputFile.PageSize.Width - rightMargin, graphCanvasOffsetY + graphCanvasMaxY, 0, maxTime, (-ecgLineNumMv) / 2, (ecgLineNumMv) / 2, maxTime);
 
               // This draws the calibration pulse: refPulse units high and onePulse seconds wide,
               // with short flat tails on both sides, in front of every strip.
