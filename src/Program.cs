@@ -432,9 +432,9 @@ namespace ConsoleApplication1
             // Labels are written as hours and minutes from 3600 s up, otherwise as minutes, e.g.
             // 5400 gives "1h 30min" and 90 gives "1.5min".
             if (i >= 3600) {
-              text = (int)(i / 3600) + "h " + (double)((i % 3600) / 60) + "min";
+              text = (int)(i / 3600) + "h " + (i % 3600) / 60 + "min";
             } else {
-              text = (double)(i / 60) + "min";
+              text = i / 60 + "min";
             }
             if (items) {
               canvas.BeginText();
@@ -568,7 +568,7 @@ namespace ConsoleApplication1
                 Console.WriteLine(gender);
                 break;
               case "born":
-                born = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText)); ;
+                born = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText));
                 Console.WriteLine(born);
                 break;
               case "age":
@@ -577,7 +577,7 @@ namespace ConsoleApplication1
                   Console.WriteLine(temp);
                   // NUL characters are stripped before parsing. On failure the value stays -1,
                   // which the report shows as a blank.
-                  age = Convert.ToDouble(temp.Replace("\0", "").ToString());
+                  age = Convert.ToDouble(temp.Replace("\0", ""));
                 }
                 catch (Exception ex) {
                   Console.WriteLine(ex.Message);
@@ -586,7 +586,7 @@ namespace ConsoleApplication1
                 try {
                   string temp = Encoding.UTF8.GetString(Convert.FromBase64String(n.InnerText));
                   Console.WriteLine(temp);
-                  weight = Convert.ToDouble(temp.Replace("\0", "").ToString());
+                  weight = Convert.ToDouble(temp.Replace("\0", ""));
                 }
                 catch (Exception ex) {
                   Console.WriteLine(ex.Message);
@@ -1028,8 +1028,7 @@ namespace ConsoleApplication1
       Console.WriteLine("Arguments seem OK! Continuing with index parsing and pdf ouput");
 
       XmlDocument doc = new XmlDocument();
-      MemoryStream xmlFile = new MemoryStream(File.ReadAllBytes(indexFile));
-      String result = Encoding.UTF8.GetString(xmlFile.ToArray());
+      String result = Encoding.UTF8.GetString(File.ReadAllBytes(indexFile));
       String lastInput = "";
       Boolean xmlOK = false;
 
@@ -1615,7 +1614,7 @@ namespace ConsoleApplication1
               // The offset label is the start offset plus the end time of this chunk. For example,
               // startOffset 0, i = 2500, 2500 samples at 250 Hz gives 20 s, printed as "20 s" with
               // no minutes part.
-              DB2.DrawECG(onePulse, graph.frequency, temp, 0, 0, 0, 1, graph.errorValue, graph.startOffset + (double)((i + ecgLineLineLengthOnePage) / graph.frequency));
+              DB2.DrawECG(onePulse, graph.frequency, temp, 0, 0, 0, 1, graph.errorValue, graph.startOffset + (i + ecgLineLineLengthOnePage) / graph.frequency);
 
               // Strips that are not the last advance by only 0.75 of the strip height, so
               // neighbouring strips overlap vertically. The last strip of a line advances by the
